@@ -8,10 +8,10 @@ using System.Windows.Forms;
 using System.Diagnostics;
 
 internal sealed partial class TalvirenOffice : Form {
-    private sealed partial class ae {
+    private sealed partial class RequestForm {
         [DebuggerStepThrough]
         public async void SubmitRequest(object param0, EventArgs param1) {
-            await jd.Write(FormData("office_request", "kind", new string[]{"person","driver","weapon","move","passenger"}[kind.SelectedIndex], "request_purpose", new string[]{"first","renew","replace"}[purpose.SelectedIndex], "property_number", property.Text, "applicant_discord_id", discord.Text, "reason", reason.Text));
+            await owner.Write(FormData("office_request", "kind", new string[]{"person","driver","weapon","move","passenger"}[kind.SelectedIndex], "request_purpose", new string[]{"first","renew","replace"}[purpose.SelectedIndex], "property_number", property.Text, "applicant_discord_id", discord.Text, "reason", reason.Text));
         }
 
         public void ShowDecisionNote() {

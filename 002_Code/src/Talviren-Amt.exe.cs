@@ -180,8 +180,8 @@ internal sealed partial class TalvirenOffice : Form
             Run(async delegate
             {
                 await Api(new Dictionary<string, object> { { "action", "update_dispatch" }, { "status", status }, { "id", int.Parse(TextOf(selected, "id")) } });
-                Status("Einsatzstatus wurde übermittelt.");
-                await LoadNow();
+                SetStatus("Einsatzstatus wurde übermittelt.");
+                await Refresh();
             });
         }, true));
         if (Flag(model, "can_dispatch_manage"))
@@ -196,8 +196,8 @@ internal sealed partial class TalvirenOffice : Form
                 Run(async delegate
                 {
                     await Api(new Dictionary<string, object> { { "action", "update_dispatch" }, { "id", int.Parse(TextOf(selected, "id")) }, { "notify", true } });
-                    Status("Die Discord-Meldung wurde erneut angefordert.");
-                    await LoadNow();
+                    SetStatus("Die Discord-Meldung wurde erneut angefordert.");
+                    await Refresh();
                 });
             }, false));
             card.Controls.Add(ActionButton("Einsatz abschließen", delegate
@@ -210,8 +210,8 @@ internal sealed partial class TalvirenOffice : Form
                 Run(async delegate
                 {
                     await Api(new Dictionary<string, object> { { "action", "update_dispatch" }, { "status", "resolved" }, { "id", int.Parse(TextOf(selected, "id")) } });
-                    Status("Der Einsatz wurde abgeschlossen.");
-                    await LoadNow();
+                    SetStatus("Der Einsatz wurde abgeschlossen.");
+                    await Refresh();
                 });
             }, false));
             DispatchManagement(body);
@@ -253,8 +253,8 @@ internal sealed partial class TalvirenOffice : Form
                     { "rescue_note", fields["rettung"].Text.Trim() }, { "hars_note", fields["hars"].Text.Trim() },
                     { "notify", notify.Checked }
                 });
-                Status("Der Einsatz wurde in der Disposition angelegt.");
-                await LoadNow();
+                SetStatus("Der Einsatz wurde in der Disposition angelegt.");
+                await Refresh();
             });
         }, true));
     }
@@ -301,8 +301,8 @@ internal sealed partial class TalvirenOffice : Form
                 Run(async delegate
                 {
                     Dictionary<string, object> result = await Api(payload);
-                    Status(value == "approved" ? "Antrag angenommen. Code: " + TextOf(result, "code") : "Der Bürgerantrag wurde abgelehnt.");
-                    await LoadNow();
+                    SetStatus(value == "approved" ? "Antrag angenommen. Code: " + TextOf(result, "code") : "Der Bürgerantrag wurde abgelehnt.");
+                    await Refresh();
                 });
             }, value == "approved"));
         }
@@ -357,7 +357,7 @@ internal sealed partial class TalvirenOffice : Form
                         { "address", "" }, { "note", "Persönliche Vorsprache auf dem Revier. Gespräch wurde bestätigt." }
                     });
                     link.Text = TextOf(result, "setup_link");
-                    Status("Das Bürgerkonto wurde angelegt. Der Aktivierungslink ist personenbezogen.");
+                    SetStatus("Das Bürgerkonto wurde angelegt. Der Aktivierungslink ist personenbezogen.");
                 });
             }, true));
         }
@@ -397,15 +397,15 @@ internal sealed partial class TalvirenOffice : Form
             string inputMode = TextOf(item, "input");
             string selectedClasses = SelectedClasses(classes);
             if ((inputMode == "name" || inputMode == "all") && name.Text.Trim().Length == 0)
-            { Status("Bitte gib unverzichtbare RP-Namen ein."); return; }
+            { SetStatus("Bitte gib unverzichtbare RP-Namen ein."); return; }
             if (inputMode == "property" && property.Text.Trim().Length != 2)
-            { Status("Bitte gib die unverzichtbare Immobiliennummer ein."); return; }
+            { SetStatus("Bitte gib die unverzichtbare Immobiliennummer ein."); return; }
             if (inputMode == "all" && property.Text.Trim().Length != 2)
-            { Status("Diese Ausstellung benötigt neben dem Namen auch die Immobiliennummer."); return; }
+            { SetStatus("Diese Ausstellung benötigt neben dem Namen auch die Immobiliennummer."); return; }
             if (inputMode == "faction" && faction.SelectedIndex <= 0)
-            { Status("Bitte wähle eine zugelassene Fraktion aus."); return; }
+            { SetStatus("Bitte wähle eine zugelassene Fraktion aus."); return; }
             if (inputMode == "classes" && selectedClasses.Length == 0)
-            { Status("Bitte wähle mindestens eine Fahrzeugklasse aus."); return; }
+            { SetStatus("Bitte wähle mindestens eine Fahrzeugklasse aus."); return; }
             Dictionary<string, object> payload = new Dictionary<string, object>
             {
                 { "action", item["action"] }, { "account_id", int.Parse(TextOf(record, "id")) }
@@ -418,10 +418,64 @@ internal sealed partial class TalvirenOffice : Form
             Run(async delegate
             {
                 await Api(payload);
-                Status("Die persönliche Vorsprache wurde gespeichert.");
-                await Reload(Val(Obj(Val(model, "page")), "section"));
+                SetStatus("Die persönliche Vorsprache wurde gespeichert.");
+                await Refresh();
             });
         }, true));
+    }
+
+    // The opened record in the "Akte" card: account, documents (editable), vehicles, bans and the counter visit.
+    private void ShowAnalysis(TableLayoutPanel panel, Dictionary<string, object> record, bool editable, Dictionary<string, object>[] actions, Func<string, Task> reopen)
+    {
+        while (panel.Controls.Count > 1) { panel.Controls[1].Dispose(); }
+        bb search = new bb { owner = this, openRecord = reopen ?? (async delegate (string id) { ShowAnalysis(panel, await Api(FormData("open_citizen", "user_id", id)), editable, actions, null); }) };
+        string property = TextOf(record, "property");
+        panel.Controls.Add(LabelText(TextOf(record, "username") + " · Konto-ID #" + TextOf(record, "id") + (property.Length > 0 ? " · RP-Immobilie " + property : ""), 12, Ink, true));
+        RecordList documents = Cards(panel, Rows(record, "documents"), new[] { "type", "character", "classes", "valid", "code", "note" }, new[] { "Dokument", "RP-Name", "Klassen", "Status", "Prüfcode", "Vermerk" });
+        if (editable)
+        {
+            panel.Controls.Add(ActionButton("Dokument bearbeiten", delegate
+            {
+                Dictionary<string, object> doc = documents.Selected;
+                if (doc == null) { SetStatus("Bitte zuerst ein Dokument auswählen."); return; }
+                bb.bc recordScope = new bb.bc { search = search, record = record, docs = documents, accountId = TextOf(record, "id") };
+                bb.bc.SaveScope scope = new bb.bc.SaveScope { search = search, recordScope = recordScope, editor = new bb.bc.EditorScope(), dialogScope = new bb.bc.DialogScope(), document = new bb.bc.DocumentScope { recordScope = recordScope, search = search, doc = doc } };
+                using (Form dialog = new Form { Text = "RP-Dokument bearbeiten", ClientSize = new Size(470, 430), StartPosition = FormStartPosition.CenterParent, Icon = Icon, BackColor = PanelColor })
+                {
+                    TableLayoutPanel fields = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(15), AutoScroll = true };
+                    scope.dialogScope.dialog = dialog;
+                    scope.editor.rpName = Input(fields, "RP-Name", false, false);
+                    scope.editor.rpName.Text = TextOf(doc, "character");
+                    if (TextOf(doc, "type") == "Führerschein")
+                    {
+                        scope.editor.classes = DriverClasses(fields);
+                        for (int i = 0; i < scope.editor.classes.Items.Count; i++) { scope.editor.classes.SetItemChecked(i, TextOf(doc, "classes").Contains(scope.editor.classes.Items[i].ToString().Substring(0, 1))); }
+                    }
+                    scope.reason = Input(fields, "Grund der Änderung", false, true);
+                    scope.save = ActionButton("Änderung speichern", scope.SaveClicked, true);
+                    fields.Controls.Add(scope.save);
+                    dialog.Controls.Add(fields);
+                    if (dialog.ShowDialog(this) == DialogResult.OK) { Run(scope.document.OpenAccount); }
+                }
+            }, false));
+        }
+        Cards(panel, Rows(record, "vehicles"), new[] { "plate", "model", "color", "server_id", "state" }, new[] { "Kennzeichen", "Modell", "Farbe", "EH-Server", "Status" });
+        Cards(panel, Rows(record, "bans"), new[] { "id", "status", "server_id", "reason", "issued_at", "expires_at" }, new[] { "Bann-ID", "Status", "EH-Server", "Banngrund", "Gebannt am", "Ablauf" });
+        if (Rows(record, "counter_options").Length == 0) { record["counter_options"] = actions; }
+        CounterForm(panel, record);
+    }
+
+    private static void ShowResult(Label label, Dictionary<string, object> data)
+    {
+        label.Text = TextOf(data, "type") + " · " + TextOf(data, "character") + " · " + TextOf(data, "valid") + " · " + TextOf(data, "issued") + " · " + TextOf(data, "classes");
+    }
+
+    // Asks the website for a seizure token and lets the officer confirm what will be seized: the answer, or null on "Nein".
+    private async Task<Dictionary<string, object>> EnsureSeizureCode(string code)
+    {
+        Dictionary<string, object> document = await Api(FormData("seizure_token", "code", code));
+        string shown = TextOf(document, "type") + " von " + TextOf(document, "character") + " · " + TextOf(document, "valid") + Environment.NewLine + "Prüfcode " + code;
+        return MessageBox.Show(this, shown + Environment.NewLine + Environment.NewLine + "Soll das RP-Dokument eingezogen werden?", "Polizeikontrolle", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes ? document : null;
     }
 
     private void CriminalRegister(TableLayoutPanel body)
@@ -451,7 +505,7 @@ internal sealed partial class TalvirenOffice : Form
                     { "action", "search_criminal_records" }, { "term", query.Text.Trim() }
                 });
                 records.DataSource = Rows(result, "records");
-                Status("Das Register wurde aktualisiert.");
+                SetStatus("Das Register wurde aktualisiert.");
             });
         }, true));
     }
@@ -499,7 +553,7 @@ internal sealed partial class TalvirenOffice : Form
                 {
                     if (results.SelectedRows.Count == 0)
                     {
-                        Status("Bitte wähle zuerst einen Fahrzeugvorgang aus.");
+                        SetStatus("Bitte wähle zuerst einen Fahrzeugvorgang aus.");
                         return;
                     }
                     Dictionary<string, object> selected = results.SelectedRows[0].DataBoundItem as Dictionary<string, object>;
@@ -512,7 +566,7 @@ internal sealed partial class TalvirenOffice : Form
                             { "kind", TextOf(selected, "kind") }, { "id", int.Parse(TextOf(selected, "id")) },
                             { "note", note.Text.Trim() }
                         });
-                        Status(TextOf(result, "action_label") +
+                        SetStatus(TextOf(result, "action_label") +
                             (TextOf(result, "code").Length > 0 ? " Neuer Code: " + TextOf(result, "code") : ""));
                     });
                 }, false));
@@ -616,11 +670,11 @@ internal sealed partial class TalvirenOffice : Form
                 Dictionary<string, object> confirmed = await EnsureSeizureCode(code.Text.Trim());
                 if (confirmed == null)
                 {
-                    Status("Die Prüfung ist noch nicht bestätigt.");
+                    SetStatus("Die Prüfung ist noch nicht bestätigt.");
                     return;
                 }
                 ShowResult(result, await Api(new Dictionary<string, object> { { "action", "rescind" }, { "code", code.Text.Trim() }, { "note", note.Text.Trim() }, { "seizure_token", TextOf(confirmed, "seizure_token") } }));
-                Status("Das Dokument wurde eingezogen.");
+                SetStatus("Das Dokument wurde eingezogen.");
             });
         }, true));
     }

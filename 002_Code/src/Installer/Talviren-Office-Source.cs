@@ -9,6 +9,21 @@ using System.Web.Script.Serialization;
 
 internal sealed partial class TalvirenOffice:Form {
     private sealed partial class OfficePage {
+        public TalvirenOffice office;
+        public TextBox name;
+        public RecordList people, documents, vehicles, bans, results;
+    }
+
+    private sealed class CitizenSelection {
+        public OfficePage page;
+        public Dictionary<string, object> row;
+        public async Task Load() {
+            Dictionary<string, object> data=await page.office.Api(FormData("office_search", "id", TextOf(row, "id")));
+            page.documents.SetRecords(Rows(data, "documents")); page.vehicles.SetRecords(Rows(data, "vehicles")); page.bans.SetRecords(Rows(data, "bans"));
+        }
+    }
+
+    private sealed partial class OfficePage {
         public async Task SearchCitizens() {
             if (String.IsNullOrWhiteSpace(name.Text)) { office.SetStatus("Bitte einen Namen oder eine ID eingeben."); return; }
             people.SetRecords(new Dictionary<string,object>[0]); documents.SetRecords(new Dictionary<string,object>[0]); vehicles.SetRecords(new Dictionary<string,object>[0]); bans.SetRecords(new Dictionary<string,object>[0]);
@@ -55,16 +70,16 @@ internal sealed partial class TalvirenOffice:Form {
         }
         public async Task LookupCode() {
             result.Text=""; Dictionary<string, object> data=await office.Api(FormData("office_id_lookup", "code", code.Text));
-            result.Text=TextOf(data, "type")+" · "+TextOf(data, "character")+" · "+TextOf(data, "valid")+" · "+TextOf(data, "issued")+" · "+TextOf(data, "classes");
+            ShowResult(result, data);
         }
     }
 
-    private async Task<Dictionary<string, object>> Api(Dictionary<string, object> payload) {
+    private async Task<Dictionary<string, object>> Api(Dictionary<string, object> payload, bool auth = true) {
         using (var message = new HttpRequestMessage(HttpMethod.Post, new Uri(Origin, "desktop-api.php"))) {
-            if (token != null) message.Headers.TryAddWithoutValidation("X-Talviren-Desktop-Token", token);
+            if (auth && token != null) message.Headers.TryAddWithoutValidation("X-Talviren-Desktop-Token", token);
             message.Content = new StringContent(Json.Serialize(payload), Encoding.UTF8, "application/json");
             using (HttpResponseMessage response = await Http.SendAsync(message)) {
-                if (response.StatusCode == HttpStatusCode.Unauthorized && token != null) {
+                if (auth && response.StatusCode == HttpStatusCode.Unauthorized && token != null) {
                     token = null;
                     model = null;
                     Render();
@@ -87,6 +102,10 @@ internal sealed partial class TalvirenOffice:Form {
         catch(InvalidOperationException error) { SetStatus(String.IsNullOrEmpty(error.Message) ? "Vorgang fehlgeschlagen." : error.Message); }
         catch { SetStatus("Verbindung fehlgeschlagen. Bitte versuche es erneut."); }
         finally { busy=false; UpdateToolbar(); }
+    }
+    // Sends one change, shows the website's answer and reloads the snapshot.
+    private Task Write(Dictionary<string, object> payload) {
+        return Run(async delegate { Dictionary<string, object> result=await Api(payload); await Refresh(); SetStatus(TextOf(result, "message")); });
     }
     private async Task Refresh() {
         Dictionary<string, object> data=await Api(FormData("snapshot")); model=data;

@@ -13,6 +13,12 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
 internal sealed partial class TalvirenOffice : Form {
+    [STAThread]
+    static void Main(string[] args) {
+        Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new TalvirenOffice(args));
+    }
+
     private async Task Login() {
         var bytes = new byte[32];
         using (var random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
@@ -30,7 +36,7 @@ internal sealed partial class TalvirenOffice : Form {
             await Task.Delay(2500); if(IsDisposed)return;
             var poll=await Api(FormData("pair_poll","id",request,"verifier",verifier));
             var issued=TextOf(poll,"token"); if(issued.Length==0)continue;
-            token=issued; page="Übersicht"; await GetState(); return;
+            token=issued; page="Übersicht"; await Refresh(); return;
         }
         throw new InvalidOperationException("Browser-Anmeldung abgelaufen. Starte sie erneut.");
     }

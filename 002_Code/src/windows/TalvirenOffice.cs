@@ -48,27 +48,43 @@ internal sealed partial class TalvirenOffice : Form
         body.Controls.Add(shell);
         var accept = ActionButton("Anmelden", delegate { Task.Run(delegate { return Oper("register", new object[]{ email.Text, password.Text, remember.Checked ? "1" : "0" }, false); }).ContinueWith(delegate(Task<Dictionary<string, object>> rest) { if (InvokeRequired) Invoke(new Action(delegate { AuthResult(rest); })); else AuthResult(rest); }, TaskScheduler.FromCurrentSynchronizationContext()); }, true);
         form.Controls.Add(accept);
-        form.Controls.Add(ActionButton("Im Browser anmelden (Discord oder Passwort)", async delegate { await LoginViaDiscord(); }, false));
+        form.Controls.Add(ActionButton("Im Browser anmelden (Discord oder Passwort)", async delegate { await Run(Login); }, false));
         form.Controls.Add(ActionButton("Passwort vergessen?", delegate { OpenWebsite("passwort-vergessen"); }, false));
         AcceptButton = accept;
     }
 
-    async Task LoginViaDiscord()
+    // Website call by action name and positional values; auth is false for the sign-in itself, which runs on a worker thread.
+    async Task<Dictionary<string, object>> Oper(string action, object[] values, bool auth)
     {
-        try
+        var result = await Api(new Dictionary<string, object> { { "action", action }, { "values", values } }, auth);
+        if (action == "register" && Convert.ToString(values[2]) == "1") RememberCredentials(Convert.ToString(values[0]), Convert.ToString(values[1]), true);
+        return result;
+    }
+
+    void AuthResult(Task<Dictionary<string, object>> result)
+    {
+        if (result.IsFaulted || result.IsCanceled)
         {
-            var grant = await BeginWebLogin();
-            Process.Start(new ProcessStartInfo(grant.Url) { UseShellExecute = true });
-            SetStatus(grant.Message ?? "Bitte im Browser anmelden und die Clientfreigabe bestätigen.");
-            var status = await PollWebLogin(grant);
-            if (status == null)
-            {
-                SetStatus("Der Browser-Login ist abgelaufen oder wurde abgebrochen.");
-                return;
-            }
-            AuthResult(Task.FromResult(status));
+            var error = result.Exception == null ? null : result.Exception.GetBaseException();
+            SetStatus(error is InvalidOperationException ? error.Message : "Verbindung fehlgeschlagen. Bitte versuche es erneut.");
+            return;
         }
-        catch (Exception error) { SetStatus(error.Message); }
+        token = TextOf(result.Result, "token");
+        page = "Übersicht";
+        Run(Refresh);
+    }
+
+    // --login CODE: redeems the website's one-time code for a session.
+    async Task ConsumeLoginCodeAsync(string[] arguments)
+    {
+        var at = Array.IndexOf(arguments, "--login");
+        if (at < 0 || at + 1 >= arguments.Length) return;
+        await Run(async delegate
+        {
+            token = TextOf(await Api(FormData("login_code", "code", arguments[at + 1])), "token");
+            page = "Übersicht";
+            await Refresh();
+        });
     }
 
     void OpenWebsite(string pageName)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
@@ -8,6 +9,7 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
@@ -20,6 +22,18 @@ internal sealed partial class TalvirenOffice : Form
     static readonly Uri Origin;
     static readonly HttpClient Http;
     static readonly JavaScriptSerializer Json;
+    Uri offeredSetup;
+
+    static TalvirenOffice()
+    {
+        Ink = Color.FromArgb(25, 27, 34); Muted = Color.FromArgb(104, 102, 120); Accent = ColorTranslator.FromHtml("#ec506a"); Red = Color.FromArgb(155, 30, 48);
+        Canvas = Color.FromArgb(246, 245, 247); Side = Color.FromArgb(25, 27, 34); PanelColor = Color.FromArgb(250, 248, 250); Border = Color.FromArgb(226, 233, 243);
+        QuietInk = Color.FromArgb(201, 210, 229); Wash = ColorTranslator.FromHtml("#eef3f8");
+        VersionNumber = typeof(TalvirenOffice).Assembly.GetName().Version;
+        Origin = new Uri(Environment.GetEnvironmentVariable("TALVIREN_ORIGIN") ?? "https://server.example/");
+        Http = new HttpClient();
+        Json = new JavaScriptSerializer();
+    }
     readonly Dictionary<string, NavigationItem> nav = new Dictionary<string, NavigationItem>();
     readonly Panel content = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, AutoScroll = true };
     readonly Label title = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false };
@@ -117,7 +131,7 @@ internal sealed partial class TalvirenOffice : Form
         toolbar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 145));
         toolbar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112));
         title.Font = new Font(Font, FontStyle.Bold);
-        sync = ActionButton("Synchronisieren", async delegate { await RefreshAsync(true); }, false);
+        sync = ActionButton("Synchronisieren", async delegate { await Run(Refresh); }, false);
         logout = ActionButton("Abmelden", async delegate { await LogoutAsync(); }, false);
         sync.AutoSize = false; logout.AutoSize = false;
         sync.Padding = Padding.Empty; logout.Padding = Padding.Empty;
@@ -144,7 +158,7 @@ internal sealed partial class TalvirenOffice : Form
         SetStatus(preview ? "Vorschau · Beispieldaten" : "Bereit · Verbinde dich mit deinem Talviren-Konto");
         Render();
         FormClosing += OnClosing;
-        refreshTimer.Tick += async delegate { if (token != null && !busy) await RefreshAsync(true); };
+        refreshTimer.Tick += async delegate { if (token != null && !busy) await Run(Refresh); };
         refreshTimer.Start();
         if (!preview)
         {
@@ -163,7 +177,8 @@ internal sealed partial class TalvirenOffice : Form
     PictureBox Logo(int size)
     {
         var animate = true;
-        animate = !SystemParametersInfo(0x1042, 0, out animate, 0) || animate;
+        try { animate = !SystemParametersInfo(0x1042, 0, out animate, 0) || animate; }
+        catch (EntryPointNotFoundException) { }
         var image = new PictureBox
         {
             Size = new Size(size, size), SizeMode = PictureBoxSizeMode.Zoom, Margin = new Padding(0, 0, 0, 8),
@@ -221,6 +236,11 @@ internal sealed partial class TalvirenOffice : Form
     static string TextOf(Dictionary<string, object> row, string key)
     {
         return Convert.ToString(Val(row, key)) ?? "";
+    }
+
+    static string TextOf(object value)
+    {
+        return Convert.ToString(value) ?? "";
     }
 
     static Dictionary<string, object>[] Rows(Dictionary<string, object> row, string key)
@@ -335,6 +355,70 @@ internal sealed partial class TalvirenOffice : Form
         host.Controls.Add(control);
         return control;
     }
+    // Shows the page once the snapshot is reloaded, so what was just sent is listed.
+    void Navigate(string target)
+    {
+        page = target;
+        Run(Refresh);
+    }
+
+    async Task LogoutAsync()
+    {
+        await Run(async delegate { await Api(FormData("logout")); });
+        token = null; model = null; page = "Übersicht";
+        Render();
+        SetStatus("Abgemeldet · Bis zum nächsten Mal.");
+    }
+
+    async void OnClosing(object sender, FormClosingEventArgs e)
+    {
+        if (token == null || closingAfterLogout) return;
+        e.Cancel = true;
+        closingAfterLogout = true;
+        await LogoutAsync();
+        Close();
+    }
+
+    async Task UpdateAsync(bool manual)
+    {
+        if (preview || updateBusy) return;
+        updateBusy = true;
+        try
+        {
+            var latest = await Api(FormData("desktop_version"));
+            var version = new Version(TextOf(latest, "version"));
+            if (version > VersionNumber)
+            {
+                offeredVersion = version;
+                offeredSetup = new Uri(Origin, TextOf(latest, "setup"));
+                SetStatus("Talviren Amt " + version + " ist verfügbar · „Updates prüfen“ installiert es.");
+            }
+            else if (manual) SetStatus("Talviren Amt " + VersionNumber.ToString(3) + " ist aktuell.");
+        }
+        catch (Exception error) { if (manual) SetStatus(error is InvalidOperationException ? error.Message : "Die Update-Prüfung ist fehlgeschlagen."); }
+        finally { updateBusy = false; }
+    }
+
+    async Task ApplyUpdateAsync(Version version)
+    {
+        if (version == null) { await UpdateAsync(true); return; }
+        var setup = Path.Combine(Path.GetTempPath(), "Talviren-Setup-" + version + ".exe");
+        var verified = false;
+        await Run(async delegate
+        {
+            using (var download = await Http.GetStreamAsync(offeredSetup)) using (var file = File.Create(setup)) await download.CopyToAsync(file);
+            using (var check = Process.Start(new ProcessStartInfo(setup, "--verify") { UseShellExecute = false }))
+            {
+                await Task.Run(() => check.WaitForExit());
+                if (check.ExitCode != 0) throw new InvalidOperationException("Das heruntergeladene Setup ist beschädigt. Das Update wurde abgebrochen.");
+            }
+            verified = true;
+        });
+        if (!verified) return;
+        Process.Start(new ProcessStartInfo(setup) { UseShellExecute = false });
+        Close();
+    }
+
 static string CredentialPath()
     {
         return Path.Combine(
@@ -380,6 +464,86 @@ static string CredentialPath()
             if (File.Exists(temp)) File.Delete(temp);
         }
     }
+    static void ClearCredentials()
+    {
+        if (File.Exists(CredentialPath())) RememberCredentials(null, null, false);
+    }
+
+    // Preview model for --preview NAME [login|applications|owner]: the same shape as the website's snapshot.
+    static Dictionary<string, object> Sample()
+    {
+        return Obj(Json.DeserializeObject(@"{
+            'account': { 'id': 7, 'name': 'Mara Lenz', 'role': 'Sachbearbeitung', 'property': '12', 'discord_id': '' },
+            'can_review': true, 'can_dispatch_manage': true,
+            'requests': [ { 'type': 'Führerschein', 'created_at': '09.12.2026 18:20', 'status_label': 'In Bearbeitung', 'decision_note': '' },
+                          { 'type': 'Personalausweis', 'created_at': '02.12.2026 11:05', 'status_label': 'Genehmigt', 'decision_note': 'Ausgestellt im Bürgeramt.' } ],
+            'documents': [ { 'id': 1, 'type': 'Personalausweis', 'character': 'Mara Lenz', 'property': '12', 'classes': '', 'issued': '02.12.2026', 'valid': 'Gültig bis 02.12.2027', 'code': 'TLV4K9Q2M7X1C8N3B5Z6D0RA' } ],
+            'queue': [ { 'id': 3, 'type': 'RP-Waffenschein', 'character': 'Jonas Brandt', 'created_at': '10.12.2026 09:12', 'reason': 'Sicherheitsdienst' } ],
+            'calls': [ { 'id': 11, 'kind': 'Verkehrsunfall', 'location': 'Hafenstraße 4', 'server_id': 'EH Server 1', 'faction_label': 'Polizei, Rettungsdienst', 'status_label': 'Offen', 'reported': 'Gemeldet 10.12.2026 14:02', 'note': 'Zwei Fahrzeuge, eine verletzte Person.' },
+                       { 'id': 12, 'kind': 'Brandmeldeanlage', 'location': 'Industriegebiet Nord', 'server_id': 'EH Server 2', 'faction_label': 'Feuerwehr', 'status_label': 'Unterwegs', 'reported': 'Gemeldet 10.12.2026 14:40', 'note': 'Auslösung ohne Rückmeldung.' } ]
+        }"));
+    }
+
+    // Main navigation entry: an icon glyph beside the page name; Active marks the page on screen.
+    sealed class NavigationItem : Button
+    {
+        readonly string glyph;
+        bool active;
+
+        public NavigationItem(string text, string icon)
+        {
+            glyph = icon;
+            Text = text; UseMnemonic = false; Width = 219; Height = 38; Margin = new Padding(0, 1, 0, 1); Padding = new Padding(36, 0, 0, 0);
+            FlatStyle = FlatStyle.Flat; TextAlign = ContentAlignment.MiddleLeft; Cursor = Cursors.Hand; BackColor = Side; ForeColor = QuietInk;
+            FlatAppearance.BorderSize = 0; FlatAppearance.MouseOverBackColor = Color.FromArgb(36, 43, 59);
+        }
+
+        public bool Active
+        {
+            get { return active; }
+            set { active = value; BackColor = value ? Red : Side; ForeColor = value ? Color.White : QuietInk; }
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            using (var font = new Font("Segoe MDL2 Assets", 11))
+                TextRenderer.DrawText(e.Graphics, glyph, font, new Rectangle(6, 0, 28, Height), ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+        }
+    }
+
+    // Read-only table of website rows: one column per field, whether rows come through SetRecords or DataSource.
+    sealed class RecordList : DataGridView
+    {
+        readonly string[] fields;
+
+        public RecordList(string[] fields, string[] headings)
+        {
+            this.fields = fields;
+            AutoGenerateColumns = false; ReadOnly = true; AllowUserToAddRows = false; AllowUserToDeleteRows = false; RowHeadersVisible = false; MultiSelect = false;
+            SelectionMode = DataGridViewSelectionMode.FullRowSelect; AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
+            Width = 760; Height = 170; Margin = new Padding(0, 0, 0, 10); BackgroundColor = Wash; BorderStyle = BorderStyle.None;
+            for (var i = 0; i < fields.Length; i++) Columns.Add(fields[i], headings[i]);
+        }
+
+        public Dictionary<string, object> Selected
+        {
+            get { return SelectedRows.Count == 0 ? null : SelectedRows[0].DataBoundItem as Dictionary<string, object>; }
+        }
+
+        public void SetRecords(Dictionary<string, object>[] rows)
+        {
+            DataSource = rows;
+        }
+
+        protected override void OnDataBindingComplete(DataGridViewBindingCompleteEventArgs e)
+        {
+            foreach (DataGridViewRow row in Rows)
+                for (var i = 0; i < fields.Length; i++) row.Cells[i].Value = TextOf(row.DataBoundItem as Dictionary<string, object>, fields[i]);
+            base.OnDataBindingComplete(e);
+        }
+    }
+
 [DllImport("user32.dll")]
     static extern bool SystemParametersInfo(uint action, uint parameter,
         [MarshalAs(UnmanagedType.Bool)] out bool enabled, uint flags);

@@ -5,6 +5,16 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 internal sealed partial class TalvirenOffice : Form
 {
+    TextBox citizen, email, link, name, property, note, query, plate, details;
+    ComboBox kind, faction, server;
+    Dictionary<string, object>[] options, factions;
+    Dictionary<string, object> record;
+    CheckedListBox classes;
+    Action update;
+    RecordList bans, documents, vehicles, records, results;
+    bool review;
+    Func<string, Task> openRecord, open;
+
     async Task DoStart()
     {
         var response = await Api(FormData("office_intake", new[] { "username", citizen.Text, "email", email.Text }));
