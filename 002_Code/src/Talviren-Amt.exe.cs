@@ -180,8 +180,8 @@ internal sealed partial class TalvirenOffice : Form
             Run(async delegate
             {
                 await Api(new Dictionary<string, object> { { "action", "update_dispatch" }, { "status", status }, { "id", int.Parse(TextOf(selected, "id")) } });
-                SetStatus("Einsatzstatus wurde übermittelt.");
                 await Refresh();
+                SetStatus("Einsatzstatus wurde übermittelt.");
             });
         }, true));
         if (Flag(model, "can_dispatch_manage"))
@@ -196,8 +196,8 @@ internal sealed partial class TalvirenOffice : Form
                 Run(async delegate
                 {
                     await Api(new Dictionary<string, object> { { "action", "update_dispatch" }, { "id", int.Parse(TextOf(selected, "id")) }, { "notify", true } });
-                    SetStatus("Die Discord-Meldung wurde erneut angefordert.");
                     await Refresh();
+                    SetStatus("Die Discord-Meldung wurde erneut angefordert.");
                 });
             }, false));
             card.Controls.Add(ActionButton("Einsatz abschließen", delegate
@@ -210,8 +210,8 @@ internal sealed partial class TalvirenOffice : Form
                 Run(async delegate
                 {
                     await Api(new Dictionary<string, object> { { "action", "update_dispatch" }, { "status", "resolved" }, { "id", int.Parse(TextOf(selected, "id")) } });
-                    SetStatus("Der Einsatz wurde abgeschlossen.");
                     await Refresh();
+                    SetStatus("Der Einsatz wurde abgeschlossen.");
                 });
             }, false));
             DispatchManagement(body);
@@ -253,8 +253,8 @@ internal sealed partial class TalvirenOffice : Form
                     { "rescue_note", fields["rettung"].Text.Trim() }, { "hars_note", fields["hars"].Text.Trim() },
                     { "notify", notify.Checked }
                 });
-                SetStatus("Der Einsatz wurde in der Disposition angelegt.");
                 await Refresh();
+                SetStatus("Der Einsatz wurde in der Disposition angelegt.");
             });
         }, true));
     }
@@ -301,8 +301,8 @@ internal sealed partial class TalvirenOffice : Form
                 Run(async delegate
                 {
                     Dictionary<string, object> result = await Api(payload);
-                    SetStatus(value == "approved" ? "Antrag angenommen. Code: " + TextOf(result, "code") : "Der Bürgerantrag wurde abgelehnt.");
                     await Refresh();
+                    SetStatus(value == "approved" ? "Antrag angenommen. Code: " + TextOf(result, "code") : "Der Bürgerantrag wurde abgelehnt.");
                 });
             }, value == "approved"));
         }
@@ -418,8 +418,8 @@ internal sealed partial class TalvirenOffice : Form
             Run(async delegate
             {
                 await Api(payload);
-                SetStatus("Die persönliche Vorsprache wurde gespeichert.");
                 await Refresh();
+                SetStatus("Die persönliche Vorsprache wurde gespeichert.");
             });
         }, true));
     }
