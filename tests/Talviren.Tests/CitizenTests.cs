@@ -43,7 +43,7 @@ public class CitizenTests
             object id = Site.Row(Site.Office, "queue", "character", "Lea Hofmann")["id"];
             Site.Api(Site.Office, "decide_request", "id", id, "note", "Bitte zuerst den Personalausweis beantragen.");
             window.Click("Synchronisieren", "Synchronisiert ·");
-            window.Pick(window.Table("Rückmeldung"), "Status", "Abgelehnt");
+            window.Pick("Rückmeldung", "Status", "Abgelehnt");
             Assert.Equal("Bitte zuerst den Personalausweis beantragen.", window.Find<TextBox>(box => box.AccessibleName == "Rückmeldung zum ausgewählten Antrag").Text);
         }
     }
@@ -74,7 +74,7 @@ public class CitizenTests
             DataGridView documents = window.Table("Prüfcode");
             documents.ClearSelection();
             Assert.Equal("Kein gültiger Prüfcode ausgewählt.", window.Click("Prüfcode kopieren", "Prüfcode"));
-            window.Pick(documents, "Prüfcode", code);
+            window.Pick("Prüfcode", "Prüfcode", code);
             window.Click("Prüfcode kopieren", "Prüfcode kopiert.");
             Assert.Equal(code, Clipboard.GetText());
             window.Dialogs(card => { Window.Press("PNG speichern")(card); card.Close(); }, save =>

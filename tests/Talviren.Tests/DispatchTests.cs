@@ -22,7 +22,7 @@ public class DispatchTests
             window.Input("Auftrag für die Feuerwehr").Text = "Brandbekämpfung, Wasserversorgung aufbauen.";
             window.Find<CheckBox>(box => box.Text.StartsWith("Zugewiesene Fraktionen")).Checked = false;
             window.Click("Einsatz anlegen", "Der Einsatz wurde in der Disposition angelegt.");
-            DataGridViewRow row = window.Pick(window.Table("Einsatz"), "Einsatz", "Flächenbrand Waldweg");
+            DataGridViewRow row = window.Pick("Einsatz", "Einsatz", "Flächenbrand Waldweg");
             Assert.Equal(new object[] { "Waldweg 9", "EH Server 2", "Feuerwehr", "Offen" }, row.Cells.Cast<DataGridViewCell>().Skip(1).Take(4).Select(cell => cell.Value));
         }
         using (Window window = new Window())
@@ -46,13 +46,13 @@ public class DispatchTests
             window.Choice("Server auswählen").SelectedIndex = 2;
             Assert.DoesNotContain("Ladendiebstahl", Kinds(window.Table("Einsatz")));
             window.Choice("Server auswählen").SelectedIndex = 1;
-            window.Pick(window.Table("Einsatz"), "Einsatz", "Ladendiebstahl");
+            window.Pick("Einsatz", "Einsatz", "Ladendiebstahl");
             Assert.Contains(window.Labels(), text => text.Contains("Discord-Meldungen: 1") && text.Contains("Polizei: Täter flüchtig, Richtung Hafen."));
             window.Choice("Rückmeldung").SelectedIndex = 1;
             window.Click("Status übermitteln", "Einsatzstatus wurde übermittelt.");
-            Assert.Equal("Vor Ort", window.Pick(window.Table("Einsatz"), "Einsatz", "Ladendiebstahl").Cells[4].Value);
+            Assert.Equal("Vor Ort", window.Pick("Einsatz", "Einsatz", "Ladendiebstahl").Cells[4].Value);
             window.Click("Discord-Meldung erneut senden", "erneut angefordert");
-            window.Pick(window.Table("Einsatz"), "Einsatz", "Ladendiebstahl");
+            window.Pick("Einsatz", "Einsatz", "Ladendiebstahl");
             Assert.Contains(window.Labels(), text => text.Contains("Discord-Meldungen: 2"));
             window.Click("Einsatz abschließen", "Der Einsatz wurde abgeschlossen.");
             Assert.DoesNotContain("Ladendiebstahl", Kinds(window.Table("Einsatz")));

@@ -86,13 +86,18 @@ static class Site
         return email;
     }
 
-    // The office approves the citizen's open application of that type, with the RP name: the new code.
-    public static string Issue(string email, string type, string name)
+    // The citizen applies on the website: the application's number.
+    public static string Apply(string email, string type)
     {
         string citizen = SignIn(email, "geheim2026");
         Api(citizen, "request", "values", new[] { type, "Erstausstellung", "", "", "" });
-        string id = Convert.ToString(Row(Office, "queue", "character", Convert.ToString(((Dictionary<string, object>)Api(citizen, "snapshot")["account"])["name"]))["id"]);
-        return (string)Api(Office, "decide_request", "id", int.Parse(id), "name", name, "note", "")["code"];
+        return Convert.ToString(Row(citizen, "requests", "type", type)["id"]);
+    }
+
+    // The office approves that application with the RP name: the new document's code.
+    public static string Issue(string email, string type, string name)
+    {
+        return (string)Api(Office, "decide_request", "id", int.Parse(Apply(email, type)), "name", name, "note", "")["code"];
     }
 }
 
@@ -117,6 +122,7 @@ sealed class Window : IDisposable
     }
 
     public string Status { get { return Field<Label>("state").Text; } }
+    public bool Busy { get { return (bool)typeof(TalvirenOffice).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form); } }
 
     public static IEnumerable<Control> Within(Control root)
     {
@@ -156,7 +162,7 @@ sealed class Window : IDisposable
     {
         Field<Label>("state").Text = "";
         Button(text, scope).PerformClick();
-        Until(() => Status.Contains(expected) && !(bool)typeof(TalvirenOffice).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form), "expected \"" + expected + "\"");
+        Until(() => Status.Contains(expected) && !Busy, "expected \"" + expected + "\"");
         return Status;
     }
 
@@ -171,16 +177,16 @@ sealed class Window : IDisposable
     {
         Find<Button>(item => item.Text == page && item.Parent is FlowLayoutPanel).PerformClick();
         Application.DoEvents();
+        Until(() => !Busy, "loading " + page);
     }
 
-    // Selects the row whose cell under that heading holds the value.
-    public DataGridViewRow Pick(DataGridView table, string heading, string value)
+    // Selects the row whose cell under that heading holds the value, in the table with that column.
+    public DataGridViewRow Pick(string table, string heading, string value)
     {
-        int column = table.Columns.Cast<DataGridViewColumn>().First(item => item.HeaderText == heading).Index;
         DataGridViewRow row = null;
-        Until(() => (row = table.Rows.Cast<DataGridViewRow>().FirstOrDefault(item => Convert.ToString(item.Cells[column].Value).Contains(value))) != null, "no row " + value);
-        table.ClearSelection();
-        table.CurrentCell = row.Cells[column];
+        Until(() => (row = Table(table).Rows.Cast<DataGridViewRow>().FirstOrDefault(item => Convert.ToString(item.Cells[Table(table).Columns.Cast<DataGridViewColumn>().First(column => column.HeaderText == heading).Index].Value) == value)) != null, "no row " + value);
+        row.DataGridView.ClearSelection();
+        row.DataGridView.CurrentCell = row.Cells[0];
         row.Selected = true;
         return row;
     }
