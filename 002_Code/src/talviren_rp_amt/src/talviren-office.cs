@@ -355,11 +355,12 @@ internal sealed partial class TalvirenOffice : Form
         host.Controls.Add(control);
         return control;
     }
-    // Shows the page once the snapshot is reloaded, so what was just sent is listed.
+    // Shows the page once the snapshot is reloaded, so what was just sent is listed; the caller's message stays.
     void Navigate(string target)
     {
+        var said = state.Text;
         page = target;
-        Run(Refresh);
+        Run(async delegate { await Refresh(); SetStatus(said); });
     }
 
     async Task LogoutAsync()
