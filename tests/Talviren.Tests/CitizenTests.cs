@@ -36,7 +36,7 @@ public class CitizenTests
             window.Go("Anträge");
             window.Choice("Antragsart").SelectedIndex = 4;
             window.Input("Deine Discord-ID").Text = "123456789012345678";
-            window.Click("Antrag einreichen", "Synchronisiert ·");
+            window.Click("Antrag einreichen", "Antrag wurde eingereicht.");
             DataGridView mine = window.Table("Rückmeldung");
             Assert.Equal("Personenbeförderungsschein", mine.Rows[0].Cells[0].Value);
             Assert.Equal("In Bearbeitung", mine.Rows[0].Cells[2].Value);
