@@ -146,23 +146,23 @@ sealed class Website : IDisposable
                 if (challenge.Length != 64) throw new Refusal(422, "Ungültige Anmeldeanfrage.");
                 string request = Hex(16);
                 pairings[request] = new Dictionary<string, object> { { "challenge", challenge } };
-                return Answer("id", request);
+                return Reply("id", request);
             case "pair_poll":
                 Dictionary<string, object> pairing;
                 if (!pairings.TryGetValue(Text(input, "id"), out pairing)) throw new Refusal(404, "Die Anmeldeanfrage ist abgelaufen. Starte sie erneut.");
-                if (!pairing.ContainsKey("account_id")) return Answer("status", "pending");
+                if (!pairing.ContainsKey("account_id")) return Reply("status", "pending");
                 if (Sha256(Text(input, "verifier")) != Text(pairing, "challenge")) throw new Refusal(403, "Die Anmeldebestätigung passt nicht zu dieser Anfrage.");
                 pairings.Remove(Text(input, "id"));
-                return Answer("token", Session(Number(pairing, "account_id")));
+                return Reply("token", Session(Number(pairing, "account_id")));
             case "register":
                 Dictionary<string, object> known = Credentials(Arg(values, 0), Arg(values, 1));
                 if (known == null) throw new Refusal(403, "E-Mail-Adresse oder Passwort ist falsch.");
-                return Answer("token", Session(Number(known, "id")));
+                return Reply("token", Session(Number(known, "id")));
             case "login_code":
                 int owner;
                 if (!loginCodes.TryGetValue(Text(input, "code"), out owner)) throw new Refusal(403, "Der Anmeldecode ist ungültig oder wurde bereits verwendet.");
                 loginCodes.Remove(Text(input, "code"));
-                return Answer("token", Session(owner));
+                return Reply("token", Session(owner));
             case "public":
                 return Public(Document(Text(input, "code")));
             case "desktop_version":
@@ -178,7 +178,7 @@ sealed class Website : IDisposable
             case "snapshot": return Snapshot(me);
             case "logout":
                 sessions.Remove(token);
-                return Answer("message", "Abgemeldet.");
+                return Reply("message", "Abgemeldet.");
             case "request": return Request(me, values);
             case "bot_status":
                 Need(me, "can_control_bot");
@@ -191,20 +191,20 @@ sealed class Website : IDisposable
                 Need(me, "can_control_bot");
                 if (!Orders.ContainsKey(Arg(values, 0)) || Arg(values, 1).Trim().Length == 0) throw new Refusal(422, "Bitte Aktion und Grund angeben.");
                 Table("orders").Add(new Dictionary<string, object> { { "operation_label", Orders[Arg(values, 0)] }, { "status_label", "Erfasst · wartet auf den Steuerdienst" }, { "reason", Arg(values, 1).Trim() }, { "created_at", Now() }, { "result", "" }, { "by", Text(me, "username") } });
-                return Answer("message", "Der Auftrag wurde erfasst.");
+                return Reply("message", "Der Auftrag wurde erfasst.");
             case "maintenance":
                 Need(me, "can_control_bot");
                 maintenance = Arg(values, 0) == "1";
-                return Answer("message", maintenance ? "Wartungsmodus aktiv." : "Website freigegeben.");
+                return Reply("message", maintenance ? "Wartungsmodus aktiv." : "Website freigegeben.");
             case "dispatch": return Dispatch(me, input);
             case "update_dispatch": return UpdateDispatch(me, input);
             case "approve_credential": case "deny_credential": case "approve_identity": case "decide_request": return Decide(me, action, input);
             case "search":
                 Need(me, "can_review", "can_seize");
-                return Answer("accounts", Matches(Text(input, "term")).Select(Citizen).ToArray());
+                return Reply("accounts", Matches(Text(input, "term")).Select(Citizen).ToArray());
             case "search_citizens":
                 Need(me, "can_vehicle_review");
-                return Answer("accounts", Matches(Text(input, "term")).Select(item => new Dictionary<string, object> { { "id", item["id"] }, { "username", item["username"] } }).ToArray());
+                return Reply("accounts", Matches(Text(input, "term")).Select(item => new Dictionary<string, object> { { "id", item["id"] }, { "username", item["username"] } }).ToArray());
             case "open_citizen":
                 Need(me, "can_review", "can_vehicle_review");
                 Dictionary<string, object> record = Citizen(Account(Number(input, "user_id")));
@@ -215,14 +215,14 @@ sealed class Website : IDisposable
             case "search_criminal_records":
                 Need(me, "can_criminal");
                 string term = Text(input, "term").Trim();
-                return Answer("records", Table("criminal_records").Where(item => term.Length == 0 || Text(item, "subject_id") == term || new[] { "number", "title", "subject" }.Any(key => Contains(Text(item, key), term))).ToArray());
+                return Reply("records", Table("criminal_records").Where(item => term.Length == 0 || Text(item, "subject_id") == term || new[] { "number", "title", "subject" }.Any(key => Contains(Text(item, key), term))).ToArray());
             case "vehicle_inventory":
                 Need(me, "can_vehicle_review");
-                return Answer("vehicles", Table("vehicles").Select(Vehicle).ToArray());
+                return Reply("vehicles", Table("vehicles").Select(Vehicle).ToArray());
             case "plate_lookup":
                 Need(me, "can_seize");
                 string plate = Text(input, "term").Replace(" ", ""), server = Text(input, "server_filter");
-                return Answer("plates", Table("vehicles").Where(item => Contains(Text(item, "plate").Replace(" ", ""), plate) && (server.Length == 0 || Text(item, "server_id") == server)).Select(Vehicle).ToArray());
+                return Reply("plates", Table("vehicles").Where(item => Contains(Text(item, "plate").Replace(" ", ""), plate) && (server.Length == 0 || Text(item, "server_id") == server)).Select(Vehicle).ToArray());
             case "approve_question": case "deny_request": case "revoke_credential": return DecideVehicle(me, action, input);
             case "seizure_token":
                 Need(me, "can_seize");
@@ -277,7 +277,7 @@ sealed class Website : IDisposable
             { "id", NextId("requests") }, { "account_id", me["id"] }, { "type", type }, { "purpose", Arg(values, 1) }, { "property", property }, { "discord", Arg(values, 3).Trim() },
             { "reason", Arg(values, 4).Trim() }, { "status", "open" }, { "decision_note", "" }, { "created_at", Now() }
         });
-        return Answer("message", "Antrag eingereicht.");
+        return Reply("message", "Antrag eingereicht.");
     }
 
     // approve_credential / deny_credential (Staat-ID), approve_identity (Personalausweis), decide_request (the rest):
@@ -293,7 +293,7 @@ sealed class Website : IDisposable
         {
             application["status"] = "denied";
             application["decision_note"] = note.Length > 0 ? note : "Der Antrag wurde abgelehnt.";
-            return Answer("message", "Der Antrag wurde abgelehnt.");
+            return Reply("message", "Der Antrag wurde abgelehnt.");
         }
         string code = "";
         if (type == "Wohnsitz ummelden") applicant["property"] = application["property"];
@@ -337,7 +337,7 @@ sealed class Website : IDisposable
             if (Text(option, "input") == "all") citizen["property"] = property;
             message = Text(option, "issue") + " ausgestellt · Prüfcode " + Text(issued, "code");
         }
-        return Answer("message", message);
+        return Reply("message", message);
     }
 
     Dictionary<string, object> Dispatch(Dictionary<string, object> me, Dictionary<string, object> input)
@@ -365,11 +365,11 @@ sealed class Website : IDisposable
         {
             Need(me, "can_dispatch_manage");
             call["notices"] = Number(call, "notices") + 1;
-            return Answer("message", "Die Discord-Meldung wurde erneut gesendet.");
+            return Reply("message", "Die Discord-Meldung wurde erneut gesendet.");
         }
         if (!CallStates.ContainsKey(Text(input, "status"))) throw new Refusal(422, "Unbekannter Einsatzstatus.");
         call["status"] = Text(input, "status");
-        return Answer("message", "Status: " + CallStates[Text(input, "status")]);
+        return Reply("message", "Status: " + CallStates[Text(input, "status")]);
     }
 
     Dictionary<string, object> Intake(Dictionary<string, object> me, Dictionary<string, object> input)
@@ -396,7 +396,7 @@ sealed class Website : IDisposable
         document["character"] = Text(input, "character_name").Trim();
         if (Text(document, "type") == "Führerschein" && Text(input, "driver_classes").Length > 0) document["classes"] = Text(input, "driver_classes");
         document["note"] = Text(input, "note").Trim();
-        return Answer("message", "Das RP-Dokument wurde aktualisiert.");
+        return Reply("message", "Das RP-Dokument wurde aktualisiert.");
     }
 
     Dictionary<string, object> DecideVehicle(Dictionary<string, object> me, string action, Dictionary<string, object> input)
@@ -413,7 +413,7 @@ sealed class Website : IDisposable
             return new Dictionary<string, object> { { "action_label", "Fahrzeug " + Text(vehicle, "plate") + " zugelassen." }, { "code", vehicle["code"] } };
         }
         vehicle["state"] = action == "deny_request" ? "rejected" : "withdrawn";
-        return Answer("action_label", "Fahrzeug " + Text(vehicle, "plate") + (action == "deny_request" ? ": Antrag abgelehnt." : " abgemeldet."));
+        return Reply("action_label", "Fahrzeug " + Text(vehicle, "plate") + (action == "deny_request" ? ": Antrag abgelehnt." : " abgemeldet."));
     }
 
     // -- rows as the client reads them ------------------------------------
@@ -633,7 +633,7 @@ sealed class Website : IDisposable
         return number.Length == 2 && int.TryParse(number, out value) && value >= 1 && value <= 46;
     }
 
-    static Dictionary<string, object> Answer(string key, object value)
+    static Dictionary<string, object> Reply(string key, object value)
     {
         return new Dictionary<string, object> { { key, value } };
     }

@@ -26,7 +26,7 @@ internal sealed partial class TalvirenOffice : Form
 
     static TalvirenOffice()
     {
-        Ink = Color.FromArgb(25, 27, 34); Muted = Color.FromArgb(104, 102, 120); Accent = ColorTranslator.FromHtml("#ec506a"); Red = Color.FromArgb(155, 30, 48);
+        Ink = Color.FromArgb(25, 27, 34); Muted = Color.FromArgb(159, 157, 174); Accent = ColorTranslator.FromHtml("#ec506a"); Red = Color.FromArgb(155, 30, 48);
         Canvas = Color.FromArgb(246, 245, 247); Side = Color.FromArgb(25, 27, 34); PanelColor = Color.FromArgb(250, 248, 250); Border = Color.FromArgb(226, 233, 243);
         QuietInk = Color.FromArgb(201, 210, 229); Wash = ColorTranslator.FromHtml("#eef3f8");
         VersionNumber = typeof(TalvirenOffice).Assembly.GetName().Version;
@@ -488,6 +488,7 @@ static string CredentialPath()
     // Main navigation entry: an icon glyph beside the page name; Active marks the page on screen.
     sealed class NavigationItem : Button
     {
+        static readonly Font Glyphs = new Font("Segoe MDL2 Assets", 11);
         readonly string glyph;
         bool active;
 
@@ -508,8 +509,7 @@ static string CredentialPath()
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            using (var font = new Font("Segoe MDL2 Assets", 11))
-                TextRenderer.DrawText(e.Graphics, glyph, font, new Rectangle(6, 0, 28, Height), ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+            TextRenderer.DrawText(e.Graphics, glyph, Glyphs, new Rectangle(6, 0, 28, Height), ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         }
     }
 
