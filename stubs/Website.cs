@@ -16,7 +16,7 @@ using System.Threading;
 using System.Web;
 using System.Web.Script.Serialization;
 
-sealed class Website : IDisposable
+sealed class Website
 {
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     static readonly string[] Flags = { "can_review", "can_intake", "can_dispatch_manage", "can_seize", "can_criminal", "can_vehicle_review", "can_control_bot" };
@@ -64,11 +64,6 @@ sealed class Website : IDisposable
     {
         listener.Start();
         new Thread(Serve) { IsBackground = true }.Start();
-    }
-
-    public void Dispose()
-    {
-        listener.Close();
     }
 
     void Serve()
