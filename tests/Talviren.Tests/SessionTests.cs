@@ -112,7 +112,7 @@ public class SessionTests
         using (Window window = new Window())
         {
             window.SignIn(email, "geheim2026");
-            string token = (string)typeof(TalvirenOffice).GetField("token", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window.Form);
+            string token = window.Field<string>("token");
             Site.Api(token, "request", "values", new[] { "RP-Waffenschein", "Erstausstellung", "", "", "" });
             typeof(Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window.Field<Timer>("refreshTimer"), new object[] { EventArgs.Empty });
             window.Until(() => window.Labels().Contains("Eigene Anträge") && window.Table("Bearbeitung").Rows.Count == 1, "timer reload");
@@ -124,7 +124,7 @@ public class SessionTests
         using (Window window = new Window())
         {
             window.SignIn(email, "geheim2026");
-            string token = (string)typeof(TalvirenOffice).GetField("token", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window.Form);
+            string token = window.Field<string>("token");
             window.Form.Close();
             window.Until(() => window.Form.IsDisposed, "closing");
             Assert.Equal(401, Site.Api(token, "snapshot")["status"]);

@@ -116,13 +116,13 @@ sealed class Window : IDisposable
         Application.DoEvents();
     }
 
-    public T Field<T>(string name) where T : class
+    public T Field<T>(string name)
     {
         return (T)typeof(TalvirenOffice).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
     }
 
     public string Status { get { return Field<Label>("state").Text; } }
-    public bool Busy { get { return (bool)typeof(TalvirenOffice).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form); } }
+    public bool Busy { get { return Field<bool>("busy"); } }
 
     public static IEnumerable<Control> Within(Control root)
     {

@@ -235,7 +235,7 @@ internal sealed partial class TalvirenOffice : Form
 
     static string TextOf(Dictionary<string, object> row, string key)
     {
-        return Convert.ToString(Val(row, key)) ?? "";
+        return TextOf(Val(row, key));
     }
 
     static string TextOf(object value)
