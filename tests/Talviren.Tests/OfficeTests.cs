@@ -21,6 +21,8 @@ public class OfficeTests
         using (Window window = Office("Amtsleitung"))
         {
             window.Pick("Angaben", "Nr.", weapon);
+            window.Click("Genehmigen und ausstellen", "Bitte den RP-Namen für das neue Dokument angeben.");
+            Assert.NotNull(Site.Row(Site.Office, "queue", "id", weapon));
             window.Input("RP-Name bei Ausstellung").Text = "Karl Weber";
             string code = window.Click("Genehmigen und ausstellen", "Antrag angenommen. Code: ").Substring("Antrag angenommen. Code: ".Length);
             Assert.Equal(24, code.Length);
