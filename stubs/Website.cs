@@ -161,7 +161,7 @@ sealed class Website
             case "public":
                 return Public(Document(Text(input, "code")));
             case "desktop_version":
-                return new Dictionary<string, object> { { "version", desktopVersion }, { "setup", setupFile == null ? "" : "downloads/Talviren-Setup.exe" } };
+                return new Dictionary<string, object> { { "version", desktopVersion }, { "setup", setupFile == null ? "" : "downloads/Talviren-Setup.exe" }, { "sha256", setupFile == null ? "" : Sha256(File.ReadAllBytes(setupFile)) } };
         }
         int accountId;
         if (token == null || !sessions.TryGetValue(token, out accountId)) throw new Refusal(401, "Bitte melde dich erneut an.");
@@ -699,6 +699,11 @@ sealed class Website
 
     static string Sha256(string text)
     {
-        using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.ASCII.GetBytes(text))).Replace("-", "").ToLowerInvariant();
+        return Sha256(Encoding.ASCII.GetBytes(text));
+    }
+
+    static string Sha256(byte[] bytes)
+    {
+        using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
     }
 }

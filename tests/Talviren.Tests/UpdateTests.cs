@@ -61,6 +61,10 @@ public class UpdateTests
                 Assert.Contains("4.2.0 ist verfügbar", window.Click("Updates prüfen", "verfügbar"));
                 Assert.Equal("Das heruntergeladene Setup ist beschädigt. Das Update wurde abgebrochen.", window.Click("Updates prüfen", "beschädigt"));
                 Assert.False(window.Form.IsDisposed);
+                // A sound Setup, but not the file whose SHA-256 the offer named, is not started.
+                Site.Web.Publish(Setup, "4.2.0");
+                Assert.Equal("Das heruntergeladene Setup ist beschädigt. Das Update wurde abgebrochen.", window.Click("Updates prüfen", "beschädigt"));
+                Assert.False(window.Form.IsDisposed);
             }
             finally { Site.Web.Publish(null, "4.1.11"); }
         }

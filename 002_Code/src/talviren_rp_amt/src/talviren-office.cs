@@ -23,6 +23,7 @@ internal sealed partial class TalvirenOffice : Form
     static readonly HttpClient Http;
     static readonly JavaScriptSerializer Json;
     Uri offeredSetup;
+    string offeredSetupHash;
 
     static TalvirenOffice()
     {
@@ -392,6 +393,7 @@ internal sealed partial class TalvirenOffice : Form
             {
                 offeredVersion = version;
                 offeredSetup = new Uri(Origin, TextOf(latest, "setup"));
+                offeredSetupHash = TextOf(latest, "sha256");
                 SetStatus("Talviren Amt " + version + " ist verfügbar · „Updates prüfen“ installiert es.");
             }
             else if (manual) SetStatus("Talviren Amt " + VersionNumber.ToString(3) + " ist aktuell.");
@@ -408,6 +410,9 @@ internal sealed partial class TalvirenOffice : Form
         await Run(async delegate
         {
             using (var download = await Http.GetStreamAsync(offeredSetup)) using (var file = File.Create(setup)) await download.CopyToAsync(file);
+            using (var sha = SHA256.Create()) using (var file = File.OpenRead(setup))
+                if (!BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").Equals(offeredSetupHash, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidOperationException("Das heruntergeladene Setup ist beschädigt. Das Update wurde abgebrochen.");
             using (var check = Process.Start(new ProcessStartInfo(setup, "--verify") { UseShellExecute = false }))
             {
                 await Task.Run(() => check.WaitForExit());
