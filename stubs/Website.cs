@@ -276,8 +276,8 @@ sealed class Website
     }
 
     // approve_credential / deny_credential (Staat-ID), approve_identity (Personalausweis), decide_request (the rest):
-    // without "name", with deny_credential or request_action "deny" the application is refused;
-    // an approval with a blank "name" is turned back while the type issues a document.
+    // deny_credential, request_action "deny" or a decide_request without "name" refuses the application;
+    // an approval with a blank or missing "name" is turned back while the type issues a document.
     Dictionary<string, object> Decide(Dictionary<string, object> me, string action, Dictionary<string, object> input)
     {
         Need(me, "can_review");
@@ -285,7 +285,7 @@ sealed class Website
         if (application == null || Text(application, "status") != "open") throw new Refusal(409, "Dieser Antrag ist nicht mehr offen.");
         string note = Text(input, action.EndsWith("_credential") ? "ausgabe_note" : "note").Trim(), name = Text(input, "name").Trim(), type = Text(application, "type");
         Dictionary<string, object> applicant = Account(Number(application, "account_id"));
-        if (action == "deny_credential" || Text(input, "request_action") == "deny" || !input.ContainsKey("name"))
+        if (action == "deny_credential" || Text(input, "request_action") == "deny" || action == "decide_request" && !input.ContainsKey("name"))
         {
             application["status"] = "denied";
             application["decision_note"] = note.Length > 0 ? note : "Der Antrag wurde abgelehnt.";

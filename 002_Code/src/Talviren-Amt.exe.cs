@@ -285,7 +285,7 @@ internal sealed partial class TalvirenOffice : Form
                 }
                 Dictionary<string, object> payload = new Dictionary<string, object>
                 {
-                    { "action", typeName == "Staat-ID" ? (value == "approved" ? "approve_credential" : "deny_credential") : (typeName == "Personalausweis" ? "approve_identity" : "decide_request") },
+                    { "action", typeName == "Staat-ID" ? (value == "approved" ? "approve_credential" : "deny_credential") : (typeName == "Personalausweis" && value == "approved" ? "approve_identity" : "decide_request") },
                     { "id", int.Parse(TextOf(selected, "id")) }
                 };
                 if (typeName == "Führerschein")
