@@ -52,7 +52,8 @@ internal sealed partial class TalvirenOffice : Form
     async Task SearchCitizen(string id)
     {
         var response = await Api(FormData("office_search", new[] { "id", id }));
-        if (TextOf(Obj(Val(response, "record")), "id").Length == 0) throw new InvalidOperationException("Keine zugängliche Bürgerakte gefunden.");
+        record = Obj(Val(response, "record"));
+        if (TextOf(record, "id").Length == 0) throw new InvalidOperationException("Keine zugängliche Bürgerakte gefunden.");
         bans.SetRecords(Rows(response, "bans")); documents.SetRecords(Rows(response, "documents")); vehicles.SetRecords(Rows(response, "vehicles"));
         SetStatus("Talviren-Konto-ID #" + id + " · Akte geladen.");
     }
