@@ -132,7 +132,6 @@ sealed class Website
     Dictionary<string, object> Api(Dictionary<string, object> input, string token)
     {
         string action = Text(input, "action");
-        if (action.Length == 0) action = Text(input, "vehicle_action");
         object[] values = Val(input, "values") as object[] ?? new object[0];
         switch (action)
         {

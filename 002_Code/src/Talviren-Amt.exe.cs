@@ -530,7 +530,7 @@ internal sealed partial class TalvirenOffice : Form
             {
                 Dictionary<string, object> payload = new Dictionary<string, object>
                 {
-                    { review ? "action" : "vehicle_action", review ? "vehicle_inventory" : "plate_lookup" }
+                    { "action", review ? "vehicle_inventory" : "plate_lookup" }
                 };
                 if (!review)
                 {
