@@ -20,7 +20,7 @@ sealed class Website
 {
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     static readonly string[] Flags = { "can_review", "can_intake", "can_dispatch_manage", "can_seize", "can_criminal", "can_vehicle_review", "can_control_bot" };
-    static readonly Dictionary<string, string> CallStates = new Dictionary<string, string> { { "open", "Offen" }, { "on_scene", "Unterwegs" }, { "arrived", "Vor Ort" }, { "resolved", "Abgeschlossen" } };
+    static readonly Dictionary<string, string> CallStates = new Dictionary<string, string> { { "open", "Offen" }, { "en_route", "Unterwegs" }, { "arrived", "Vor Ort" }, { "resolved", "Abgeschlossen" } };
     static readonly Dictionary<string, string> VehicleStates = new Dictionary<string, string> { { "pending", "Beantragt" }, { "approved", "Zugelassen" }, { "rejected", "Abgelehnt" }, { "withdrawn", "Abgemeldet" } };
     static readonly Dictionary<string, string> Orders = new Dictionary<string, string> { { "start", "Starten" }, { "stop", "Stoppen" }, { "restart", "Neustarten" } };
 

@@ -176,7 +176,7 @@ internal sealed partial class TalvirenOffice : Form
                 return;
             }
             Dictionary<string, object> selected = all.First(item => TextOf(item, "id") == calls.SelectedRows[0].Cells[5].Value.ToString());
-            string status = next.SelectedIndex == 0 ? "on_scene" : next.SelectedIndex == 1 ? "arrived" : "resolved";
+            string status = next.SelectedIndex == 0 ? "en_route" : next.SelectedIndex == 1 ? "arrived" : "resolved";
             Run(async delegate
             {
                 await Api(new Dictionary<string, object> { { "action", "update_dispatch" }, { "status", status }, { "id", int.Parse(TextOf(selected, "id")) } });

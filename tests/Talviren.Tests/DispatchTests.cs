@@ -48,6 +48,8 @@ public class DispatchTests
             window.Choice("Server auswählen").SelectedIndex = 1;
             window.Pick("Einsatz", "Einsatz", "Ladendiebstahl");
             Assert.Contains(window.Labels(), text => text.Contains("Discord-Meldungen: 1") && text.Contains("Polizei: Täter flüchtig, Richtung Hafen."));
+            window.Click("Status übermitteln", "Einsatzstatus wurde übermittelt.");
+            Assert.Equal("Unterwegs", window.Pick("Einsatz", "Einsatz", "Ladendiebstahl").Cells[4].Value);
             window.Choice("Rückmeldung").SelectedIndex = 1;
             window.Click("Status übermitteln", "Einsatzstatus wurde übermittelt.");
             Assert.Equal("Vor Ort", window.Pick("Einsatz", "Einsatz", "Ladendiebstahl").Cells[4].Value);
