@@ -1,25 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Diagnostics;
 
 internal sealed partial class TalvirenOffice : Form {
     private sealed partial class RequestForm {
-        [DebuggerStepThrough]
-        public async void SubmitRequest(object param0, EventArgs param1) {
+        public async void SubmitRequest(object sender, EventArgs e) {
             await owner.Write(FormData("office_request", "kind", new string[]{"person","driver","weapon","move","passenger"}[kind.SelectedIndex], "request_purpose", new string[]{"first","renew","replace"}[purpose.SelectedIndex], "property_number", property.Text, "applicant_discord_id", discord.Text, "reason", reason.Text));
         }
 
         public void ShowDecisionNote() {
-            string str = TextOf(records.Selected, "decision_note");
-            note.Text = string.IsNullOrEmpty(str) ? "Für diesen Antrag liegt noch keine Rückmeldung vor." : str;
+            string decisionNote = TextOf(records.Selected, "decision_note");
+            note.Text = string.IsNullOrEmpty(decisionNote) ? "Für diesen Antrag liegt noch keine Rückmeldung vor." : decisionNote;
         }
 
-        public void ShowClicked(object param0, EventArgs param1) {
+        public void ShowClicked(object sender, EventArgs e) {
             show();
         }
     }
@@ -33,7 +29,7 @@ internal sealed partial class TalvirenOffice : Form {
         public ComboBox next;
         public TalvirenOffice owner;
 
-        public void FilterChanged(object param0, EventArgs param1) {
+        public void FilterChanged(object sender, EventArgs e) {
             int server = serverFilter.SelectedIndex;
             grid.SetRecords(all.Where(row => server == 0 || TextOf(row, "server_id") == server.ToString()).ToArray());
         }
@@ -43,12 +39,11 @@ internal sealed partial class TalvirenOffice : Form {
             details.Text = selected == null ? "Keine Einsatzdetails ausgewählt." : "Priorität: " + TextOf(selected, "priority") + " · " + TextOf(selected, "instructions");
         }
 
-        public void ReadClicked(object param0, EventArgs param1) {
+        public void ReadClicked(object sender, EventArgs e) {
             read();
         }
 
-        [DebuggerStepThrough]
-        public async void StatusClicked(object param0, EventArgs param1) {
+        public async void StatusClicked(object sender, EventArgs e) {
             Dictionary<string, object> selected = Selected(grid);
             if (selected == null) {
                 owner.SetStatus("Bitte zuerst einen Einsatz auswählen.");
@@ -57,8 +52,7 @@ internal sealed partial class TalvirenOffice : Form {
             }
         }
 
-        [DebuggerStepThrough]
-        public async void ResendClicked(object param0, EventArgs param1) {
+        public async void ResendClicked(object sender, EventArgs e) {
             Dictionary<string, object> selected = Selected(grid);
             if (selected == null) {
                 owner.SetStatus("Bitte zuerst einen Fraktionsauftrag auswählen.");
@@ -67,8 +61,7 @@ internal sealed partial class TalvirenOffice : Form {
             }
         }
 
-        [DebuggerStepThrough]
-        public async void CloseClicked(object param0, EventArgs param1) {
+        public async void CloseClicked(object sender, EventArgs e) {
             Dictionary<string, object> selected = Selected(grid);
             if (selected == null) {
                 owner.SetStatus("Bitte zuerst einen Einsatz auswählen.");
@@ -90,10 +83,9 @@ internal sealed partial class TalvirenOffice : Form {
         public CheckBox notify;
         public TalvirenOffice owner;
 
-        [DebuggerStepThrough]
-        public async void CreateClicked(object param0, EventArgs param1) {
+        public async void CreateClicked(object sender, EventArgs e) {
             Dictionary<string, object> data = FormData("dispatch_create", "server", (server.SelectedIndex + 1).ToString(), "kind", kind.Text, "location", location.Text, "priority", new string[]{"normal","hoch","sofort"}[priority.SelectedIndex]);
-            data["instructions"] = fields.ToDictionary((KeyValuePair<string, TextBox> field) => field.Key, (KeyValuePair<string, TextBox> field) => field.Value.Text);
+            data["instructions"] = fields.ToDictionary(field => field.Key, field => field.Value.Text);
             data["notify"] = notify.Checked;
             await owner.Write(data);
         }
@@ -111,18 +103,17 @@ internal sealed partial class TalvirenOffice : Form {
         public DecisionForm form;
         public string value;
 
-        [DebuggerStepThrough]
-        public async void DecideClicked(object param0, EventArgs param1) {
-            Dictionary<string, object> dictionary = Selected(form.grid);
-            if (dictionary == null) {
+        public async void DecideClicked(object sender, EventArgs e) {
+            Dictionary<string, object> selected = Selected(form.grid);
+            if (selected == null) {
                 form.owner.SetStatus("Bitte einen Antrag auswählen.");
             } else {
-                await form.owner.Write(FormData("office_decide", "id", TextOf(dictionary, "id"), "decision", value, "note", form.note.Text, "issue_character_name", form.issueName.Text, "driver_classes", form.owner.SelectedClasses(form.classes)));
+                await form.owner.Write(FormData("office_decide", "id", TextOf(selected, "id"), "decision", value, "note", form.note.Text, "issue_character_name", form.issueName.Text, "driver_classes", form.owner.SelectedClasses(form.classes)));
             }
         }
     }
 
-    private sealed partial class bb {
+    private sealed partial class RecordSearch {
         public TextBox term;
         public RecordList grid;
         public TableLayoutPanel recordPanel;
@@ -130,13 +121,11 @@ internal sealed partial class TalvirenOffice : Form {
         public Func<string, Task> openRecord;
         public TalvirenOffice owner;
 
-        [DebuggerStepThrough]
-        public async void SearchClicked(object param0, EventArgs param1) {
+        public async void SearchClicked(object sender, EventArgs e) {
             await query();
         }
 
-        [DebuggerStepThrough]
-        public async void OpenClicked(object param0, EventArgs param1) {
+        public async void OpenClicked(object sender, EventArgs e) {
             Dictionary<string, object> selected = Selected(grid);
             if (selected == null) {
                 owner.SetStatus("Bitte zuerst einen Aktenfall auswählen.");
@@ -145,20 +134,19 @@ internal sealed partial class TalvirenOffice : Form {
             }
         }
 
-        [DebuggerStepThrough]
-        public async void RefreshClicked(object param0, EventArgs param1) {
+        public async void RefreshClicked(object sender, EventArgs e) {
             await query();
         }
 
-        internal sealed partial class bc {
-            public bb search;
+        internal sealed partial class RecordScope {
+            public RecordSearch search;
             public Dictionary<string, object> record;
             public RecordList docs;
             public string accountId;
 
             internal sealed class DocumentScope {
-                public bc recordScope;
-                public bb search;
+                public RecordScope recordScope;
+                public RecordSearch search;
                 public Dictionary<string, object> doc;
 
                 public Task OpenAccount() {
@@ -179,21 +167,20 @@ internal sealed partial class TalvirenOffice : Form {
                 public EditorScope editor;
                 public DialogScope dialogScope;
                 public DocumentScope document;
-                public bc recordScope;
-                public bb search;
+                public RecordScope recordScope;
+                public RecordSearch search;
                 public TextBox reason;
                 public Button save;
 
-                [DebuggerStepThrough]
-                public async void SaveClicked(object param0, EventArgs param1) {
+                public async void SaveClicked(object sender, EventArgs e) {
                     save.Enabled = false;
                     try {
                         Dictionary<string, object> result = await search.owner.Api(FormData("rp_document_edit", "id", TextOf(document.doc, "id"), "character_name", editor.rpName.Text, "driver_classes", editor.classes == null ? "" : search.owner.SelectedClasses(editor.classes), "note", reason.Text));
                         search.owner.SetStatus(TextOf(result, "message"));
                         dialogScope.dialog.DialogResult = DialogResult.OK;
                     }
-                    catch (Exception e) {
-                        MessageBox.Show(dialogScope.dialog, e.Message, "Dokument aktualisieren");
+                    catch (Exception error) {
+                        MessageBox.Show(dialogScope.dialog, error.Message, "Dokument aktualisieren");
                         save.Enabled = true;
                     }
                 }

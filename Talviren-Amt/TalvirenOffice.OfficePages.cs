@@ -428,7 +428,7 @@ internal sealed partial class TalvirenOffice : Form
     private void ShowAnalysis(TableLayoutPanel panel, Dictionary<string, object> record, bool editable, Dictionary<string, object>[] actions, Func<string, Task> reopen)
     {
         while (panel.Controls.Count > 1) { panel.Controls[1].Dispose(); }
-        bb search = new bb { owner = this, openRecord = reopen ?? (async delegate (string id) { ShowAnalysis(panel, await Api(FormData("open_citizen", "user_id", id)), editable, actions, null); }) };
+        RecordSearch search = new RecordSearch { owner = this, openRecord = reopen ?? (async delegate (string id) { ShowAnalysis(panel, await Api(FormData("open_citizen", "user_id", id)), editable, actions, null); }) };
         string property = TextOf(record, "property");
         panel.Controls.Add(LabelText(TextOf(record, "username") + " · Konto-ID #" + TextOf(record, "id") + (property.Length > 0 ? " · RP-Immobilie " + property : ""), 12, Ink, true));
         RecordList documents = Cards(panel, Rows(record, "documents"), new[] { "type", "character", "classes", "valid", "code", "note" }, new[] { "Dokument", "RP-Name", "Klassen", "Status", "Prüfcode", "Vermerk" });
@@ -438,8 +438,8 @@ internal sealed partial class TalvirenOffice : Form
             {
                 Dictionary<string, object> doc = documents.Selected;
                 if (doc == null) { SetStatus("Bitte zuerst ein Dokument auswählen."); return; }
-                bb.bc recordScope = new bb.bc { search = search, record = record, docs = documents, accountId = TextOf(record, "id") };
-                bb.bc.SaveScope scope = new bb.bc.SaveScope { search = search, recordScope = recordScope, editor = new bb.bc.EditorScope(), dialogScope = new bb.bc.DialogScope(), document = new bb.bc.DocumentScope { recordScope = recordScope, search = search, doc = doc } };
+                RecordSearch.RecordScope recordScope = new RecordSearch.RecordScope { search = search, record = record, docs = documents, accountId = TextOf(record, "id") };
+                RecordSearch.RecordScope.SaveScope scope = new RecordSearch.RecordScope.SaveScope { search = search, recordScope = recordScope, editor = new RecordSearch.RecordScope.EditorScope(), dialogScope = new RecordSearch.RecordScope.DialogScope(), document = new RecordSearch.RecordScope.DocumentScope { recordScope = recordScope, search = search, doc = doc } };
                 using (Form dialog = new Form { Text = "RP-Dokument bearbeiten", ClientSize = new Size(470, 430), StartPosition = FormStartPosition.CenterParent, Icon = Icon, BackColor = PanelColor })
                 {
                     TableLayoutPanel fields = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(15), AutoScroll = true };
