@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 internal sealed partial class TalvirenOffice:Form {
     private sealed partial class OfficePage {

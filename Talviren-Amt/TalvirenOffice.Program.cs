@@ -1,16 +1,11 @@
 using System;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
-using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 internal sealed partial class TalvirenOffice : Form {
     [STAThread]
@@ -57,13 +52,13 @@ internal sealed partial class TalvirenOffice : Form {
 
         public TalvirenOffice owner;
         public async Task LoadStatus() {
-            var c = await owner.Api(TalvirenOffice.FormData("bot_status"));
-            status.Text = TalvirenOffice.TextOf(c, "state");
-            var time = TalvirenOffice.TextOf(c, "updated");
+            var botStatus = await owner.Api(FormData("bot_status"));
+            status.Text = TextOf(botStatus, "state");
+            var time = TextOf(botStatus, "updated");
             updated.Text = time.Length > 0 ? "Letzter Kontakt · " + time : "Noch kein Kontakt zum Windows-Steuerdienst";
-            list.SetRecords(TalvirenOffice.Rows(c, "jobs"));
-            process.Enabled = TalvirenOffice.Flag(c, "connected");
-            enabled = TalvirenOffice.Flag(c, "maintenance");
+            list.SetRecords(Rows(botStatus, "jobs"));
+            process.Enabled = Flag(botStatus, "connected");
+            enabled = Flag(botStatus, "maintenance");
             siteStatus.Text = enabled ? "Wartungsmodus aktiv" : "Website öffentlich freigegeben";
             site.Text = enabled ? "Wartung beenden" : "Wartung aktivieren";
             site.Enabled = true;
@@ -73,14 +68,14 @@ internal sealed partial class TalvirenOffice : Form {
             if (string.IsNullOrWhiteSpace(reason.Text)) { owner.SetStatus("Bitte einen Grund angeben."); return; }
             var selected = new[] { "start", "stop", "restart" }[action.SelectedIndex];
             if (MessageBox.Show(owner, action.Text + " bestätigen?", "Talviren · Bot", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-            await owner.Run(async () => { var result = await owner.Api(TalvirenOffice.FormData("bot_job", "operation", selected, "reason", reason.Text)); owner.SetStatus(TalvirenOffice.TextOf(result, "message")); reason.Clear(); await load(); });
+            await owner.Run(async () => { var result = await owner.Api(FormData("bot_job", "operation", selected, "reason", reason.Text)); owner.SetStatus(TextOf(result, "message")); reason.Clear(); await load(); });
         }
 
         public async void Reload(object sender, EventArgs e) { await owner.Run(load); }
 
         public async Task SwitchMaintenance() {
-            var response = await owner.Api(TalvirenOffice.FormData("owner_maintenance", "enabled", enabled ? "0" : "1"));
-            owner.SetStatus(TalvirenOffice.TextOf(response, "message"));
+            var response = await owner.Api(FormData("owner_maintenance", "enabled", enabled ? "0" : "1"));
+            owner.SetStatus(TextOf(response, "message"));
             await load();
         }
 

@@ -11,8 +11,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
 
 internal sealed partial class TalvirenOffice : Form
