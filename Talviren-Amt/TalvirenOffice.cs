@@ -191,7 +191,7 @@ internal sealed partial class TalvirenOffice : Form
 
     static Label NavigationGroup(string text)
     {
-        return new Label { Text = text, UseMnemonic = false, Width = 219, Height = 27, TextAlign = ContentAlignment.BottomLeft, Font = new Font("Segoe UI", 8, FontStyle.Bold), ForeColor = Color.FromArgb(159, 157, 174), Padding = new Padding(8, 0, 0, 3), Margin = new Padding(0, 7, 0, 2) };
+        return new Label { Text = text, UseMnemonic = false, Width = 219, Height = 27, TextAlign = ContentAlignment.BottomLeft, Font = new Font("Segoe UI", 8, FontStyle.Bold), ForeColor = Muted, Padding = new Padding(8, 0, 0, 3), Margin = new Padding(0, 7, 0, 2) };
     }
 
     void AddNavigation(FlowLayoutPanel host, string target, string icon)
@@ -216,7 +216,7 @@ internal sealed partial class TalvirenOffice : Form
             Cursor = Cursors.Hand, Padding = new Padding(9, 0, 9, 0), Margin = new Padding(0, 4, 8, 4)
         };
         button.FlatAppearance.BorderColor = primary ? Red : Border;
-        button.FlatAppearance.MouseOverBackColor = primary ? Color.FromArgb(128, 24, 39) : Color.FromArgb(226, 233, 243);
+        button.FlatAppearance.MouseOverBackColor = primary ? Color.FromArgb(128, 24, 39) : Border;
         button.Click += click;
         return button;
     }
@@ -312,8 +312,8 @@ internal sealed partial class TalvirenOffice : Form
             using (var accent = new SolidBrush(Accent)) e.Graphics.FillRectangle(accent, 0, 0, 4, panel.Height);
         };
         panel.Controls.Add(LabelText("TALVIREN ROLEPLAY   /   EH SERVER 1 & 2", 9, Color.FromArgb(255, 154, 166), true));
-        panel.Controls.Add(LabelText(heading, 27, Color.FromArgb(250, 248, 250), true));
-        panel.Controls.Add(LabelText(subtitle, 10, Color.FromArgb(201, 210, 229), false));
+        panel.Controls.Add(LabelText(heading, 27, PanelColor, true));
+        panel.Controls.Add(LabelText(subtitle, 10, QuietInk, false));
         foreach (Control child in panel.Controls) child.BackColor = Color.Transparent;
         body.Controls.Add(panel);
     }
