@@ -16,7 +16,7 @@ internal sealed partial class TalvirenOffice : Form
         var shell = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Margin = new Padding(0), BackColor = PanelColor };
         shell.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42));
         shell.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 58));
-        var side = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1, Padding = new Padding(29, 33, 23, 29), Margin = Padding.Empty, BackColor = Color.FromArgb(25, 27, 34) };
+        var side = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1, Padding = new Padding(29, 33, 23, 29), Margin = Padding.Empty, BackColor = Side };
         side.Controls.Add(Logo(96));
         side.Controls.Add(LabelText("TALVIREN", 25, Color.White, true));
         side.Controls.Add(LabelText("STADTBÜRO", 12, Color.FromArgb(255, 154, 166), true));
@@ -46,7 +46,7 @@ internal sealed partial class TalvirenOffice : Form
         shell.Controls.Add(side, 0, 0);
         shell.Controls.Add(form, 1, 0);
         body.Controls.Add(shell);
-        var accept = ActionButton("Anmelden", delegate { Task.Run(delegate { return Oper("register", new object[]{ email.Text, password.Text, remember.Checked ? "1" : "0" }, false); }).ContinueWith(delegate(Task<Dictionary<string, object>> rest) { if (InvokeRequired) Invoke(new Action(delegate { AuthResult(rest); })); else AuthResult(rest); }, TaskScheduler.FromCurrentSynchronizationContext()); }, true);
+        var accept = ActionButton("Anmelden", delegate { Task.Run(delegate { return CallAction("register", new object[]{ email.Text, password.Text, remember.Checked ? "1" : "0" }, false); }).ContinueWith(delegate(Task<Dictionary<string, object>> signIn) { if (InvokeRequired) Invoke(new Action(delegate { AuthResult(signIn); })); else AuthResult(signIn); }, TaskScheduler.FromCurrentSynchronizationContext()); }, true);
         form.Controls.Add(accept);
         form.Controls.Add(ActionButton("Im Browser anmelden (Discord oder Passwort)", async delegate { await Run(Login); }, false));
         form.Controls.Add(ActionButton("Passwort vergessen?", delegate { OpenWebsite("passwort-vergessen"); }, false));
@@ -54,7 +54,7 @@ internal sealed partial class TalvirenOffice : Form
     }
 
     // Website call by action name and positional values; auth is false for the sign-in itself, which runs on a worker thread.
-    async Task<Dictionary<string, object>> Oper(string action, object[] values, bool auth)
+    async Task<Dictionary<string, object>> CallAction(string action, object[] values, bool auth)
     {
         var result = await Api(new Dictionary<string, object> { { "action", action }, { "values", values } }, auth);
         if (action == "register" && Convert.ToString(values[2]) == "1") RememberCredentials(Convert.ToString(values[0]), Convert.ToString(values[1]), true);
@@ -183,11 +183,11 @@ internal sealed partial class TalvirenOffice : Form
             busy = true;
             try
             {
-                var normal = await Oper("bot_status", new object[0], true);
-                model["bot_status"] = normal;
-                botState.Text = ("Prozess: " + (Flag(normal, "process_running") ? "wird ausgeführt" : "nicht ausgeführt") + "   ·   Task: " + (Flag(normal, "task_running") ? "wird ausgeführt" : "nicht ausgeführt") + "   ·   Website: " + (Flag(normal, "site_maintenance") ? "Wartung aktiv" : "aktiv"));
+                var botStatus = await CallAction("bot_status", new object[0], true);
+                model["bot_status"] = botStatus;
+                botState.Text = ("Prozess: " + (Flag(botStatus, "process_running") ? "wird ausgeführt" : "nicht ausgeführt") + "   ·   Task: " + (Flag(botStatus, "task_running") ? "wird ausgeführt" : "nicht ausgeführt") + "   ·   Website: " + (Flag(botStatus, "site_maintenance") ? "Wartung aktiv" : "aktiv"));
                 botUpdated.Text = "Aufträge über die Website · Aktualisiert: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
-                botList.SetRecords(Rows(normal, "orders"));
+                botList.SetRecords(Rows(botStatus, "orders"));
                 siteState.Text = "Routineaktuelle Wartung ohne Datenbearbeitung.";
                 if (process != null) process.Enabled = true;
                 if (site != null) site.Enabled = true;
@@ -208,7 +208,7 @@ internal sealed partial class TalvirenOffice : Form
             if (String.IsNullOrWhiteSpace(reason.Text) || MessageBox.Show("Den Auftrag an den Serverbot senden?", "Auftrag senden", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             try
             {
-                await Oper("bot_order", new object[] { operation.SelectedIndex == 1 ? "stop" : (operation.SelectedIndex == 2 ? "restart" : "start"), reason.Text.Trim() }, true);
+                await CallAction("bot_order", new object[] { operation.SelectedIndex == 1 ? "stop" : (operation.SelectedIndex == 2 ? "restart" : "start"), reason.Text.Trim() }, true);
                 SetStatus("Der Auftrag wurde im Stadtbüro erfasst. Der Status unter Control Center aktualisiert sich nach Abschluss.");
                 reason.Clear();
                 Navigate("Control Center");
@@ -224,7 +224,7 @@ internal sealed partial class TalvirenOffice : Form
             if (MessageBox.Show((maintenance ? "Die Website in den Wartungsmodus versetzen?" : "Die Website für Besucher wieder freigeben?"), "Wartungsmodus", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             try
             {
-                await Oper("maintenance", new object[] { maintenance ? "1" : "0", "" }, true);
+                await CallAction("maintenance", new object[] { maintenance ? "1" : "0", "" }, true);
                 SetStatus(maintenance ? "Der Wartungsmodus wurde aktiviert." : "Der Wartungsmodus wurde deaktiviert.");
                 Navigate("Control Center");
             }
@@ -316,7 +316,7 @@ internal sealed partial class TalvirenOffice : Form
         {
             try
             {
-                await Oper("request", new object[] { kindNames[kind.SelectedIndex], purpose.Text, property.Text, discord.Text, note.Text }, true);
+                await CallAction("request", new object[] { kindNames[kind.SelectedIndex], purpose.Text, property.Text, discord.Text, note.Text }, true);
                 SetStatus("Antrag wurde eingereicht. Der Status erscheint nach dem Bearbeiten hier im Stadtbüro.");
                 discord.Clear(); discord.ReadOnly = known.Length > 0; property.Clear(); note.Clear();
                 Navigate("Anträge");
