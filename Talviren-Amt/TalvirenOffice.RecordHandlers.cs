@@ -15,33 +15,33 @@ internal sealed partial class TalvirenOffice : Form
     bool review;
     Func<string, Task> openRecord, open;
 
-    async Task DoStart()
+    async Task CreateIntake()
     {
         var response = await Api(FormData("office_intake", new[] { "username", citizen.Text, "email", email.Text }));
         link.Text = TextOf(response, "activation_url");
         citizen.Clear(); email.Clear();
         await openRecord(TextOf(response, "id"));
     }
-    async void Activate(object sender, EventArgs arguments) { await Run(DoStart); }
-    async void Stake(object sender, EventArgs arguments)
+    async void CreateIntakeClicked(object sender, EventArgs arguments) { await Run(CreateIntake); }
+    async void SaveCounterVisit(object sender, EventArgs arguments)
     {
         string choice = TextOf(options[kind.SelectedIndex], "key");
-        string found = faction.Enabled && faction.SelectedIndex > 0 ? TextOf(factions[faction.SelectedIndex - 1], "key") : "";
-        string borough = property.Enabled ? property.Text : "";
+        string factionKey = faction.Enabled && faction.SelectedIndex > 0 ? TextOf(factions[faction.SelectedIndex - 1], "key") : "";
+        string propertyNumber = property.Enabled ? property.Text : "";
         if (choice == "move")
         {
             using (var picker = new Form { Text = "Personalausweis · Wohnsitz ummelden", ClientSize = new Size(440, 155), StartPosition = FormStartPosition.CenterParent, Icon = Icon })
             {
                 var label = new Label { Text = "Bürgerakte #" + TextOf(record, "id") + " · Neue RP-Immobiliennummer 01–46 wählen", Dock = DockStyle.Top, Height = 48 };
                 var number = new NumericUpDown { Minimum = 1, Maximum = 46, Dock = DockStyle.Top };
-                if (int.TryParse(borough, out int value) && value >= 1 && value <= 46) number.Value = value;
+                if (int.TryParse(propertyNumber, out int value) && value >= 1 && value <= 46) number.Value = value;
                 var confirm = new Button { Text = "Wohnsitz übernehmen", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom, Height = 40 };
                 picker.Controls.Add(number); picker.Controls.Add(label); picker.Controls.Add(confirm); picker.AcceptButton = confirm;
                 if (picker.ShowDialog(this) != DialogResult.OK) return;
-                borough = number.Value.ToString("00");
+                propertyNumber = number.Value.ToString("00");
             }
         }
-        await Write(FormData("office_counter", new[] { "account_id", TextOf(record, "id"), "kind", choice, "issue_character_name", name.Enabled ? name.Text : "", "property_number", borough, "faction", found, "note", note.Text, "driver_classes", SelectedClasses(classes) }));
+        await Write(FormData("office_counter", new[] { "account_id", TextOf(record, "id"), "kind", choice, "issue_character_name", name.Enabled ? name.Text : "", "property_number", propertyNumber, "faction", factionKey, "note", note.Text, "driver_classes", SelectedClasses(classes) }));
     }
     void StaffCase()
     {
