@@ -83,7 +83,7 @@ static class Setup
                 busy = true;
                 button.Enabled = false;
                 status.Text = "Installation läuft …";
-                try { await Task.Run((Action)Install); busy = false; setup.Close(); }
+                try { await Task.Run(Install); busy = false; setup.Close(); }
                 catch (Exception failure) { status.Text = failure.Message; button.Enabled = true; }
                 finally { busy = false; }
             };
