@@ -43,7 +43,7 @@ internal sealed partial class TalvirenOffice : Form {
         public TextBox reason;
         public RecordList list;
         public Label siteStatus;
-        public bool enabled;
+        public bool maintenance;
 
         public Button process;
 
@@ -58,9 +58,9 @@ internal sealed partial class TalvirenOffice : Form {
             updated.Text = time.Length > 0 ? "Letzter Kontakt · " + time : "Noch kein Kontakt zum Windows-Steuerdienst";
             list.SetRecords(Rows(botStatus, "jobs"));
             process.Enabled = Flag(botStatus, "connected");
-            enabled = Flag(botStatus, "maintenance");
-            siteStatus.Text = enabled ? "Wartungsmodus aktiv" : "Website öffentlich freigegeben";
-            site.Text = enabled ? "Wartung beenden" : "Wartung aktivieren";
+            maintenance = Flag(botStatus, "maintenance");
+            siteStatus.Text = maintenance ? "Wartungsmodus aktiv" : "Website öffentlich freigegeben";
+            site.Text = maintenance ? "Wartung beenden" : "Wartung aktivieren";
             site.Enabled = true;
         }
 
@@ -74,7 +74,7 @@ internal sealed partial class TalvirenOffice : Form {
         public async void Reload(object sender, EventArgs e) { await owner.Run(load); }
 
         public async Task SwitchMaintenance() {
-            var response = await owner.Api(FormData("owner_maintenance", "enabled", enabled ? "0" : "1"));
+            var response = await owner.Api(FormData("owner_maintenance", "enabled", maintenance ? "0" : "1"));
             owner.SetStatus(TextOf(response, "message"));
             await load();
         }
@@ -101,10 +101,10 @@ internal sealed partial class TalvirenOffice : Form {
         public Action show;
         public TalvirenOffice owner;
         public void UpdateKind() {
-            var ownerChange = kind.SelectedIndex == 3;
-            purpose.Enabled = !ownerChange;
+            var changeOfResidence = kind.SelectedIndex == 3;
+            purpose.Enabled = !changeOfResidence;
             office.Text = kind.SelectedIndex == 2 ? "Zuständig: Polizei" : "Zuständig: Bürgeramt";
-            details.Text = ownerChange ? "Gib die neue Immobiliennummer an. Nach der Genehmigung ändert sich dein gemeldeter Wohnsitz." : "Die Sachbearbeitung trägt deinen RP-Namen bei der Ausstellung ein.";
+            details.Text = changeOfResidence ? "Gib die neue Immobiliennummer an. Nach der Genehmigung ändert sich dein gemeldeter Wohnsitz." : "Die Sachbearbeitung trägt deinen RP-Namen bei der Ausstellung ein.";
         }
 
         public void KindChanged(object sender, EventArgs e) { update(); }
