@@ -113,7 +113,7 @@ internal sealed partial class TalvirenOffice : Form {
         }
     }
 
-    private sealed partial class RecordSearch {
+    private sealed class RecordSearch {
         public TextBox term;
         public RecordList grid;
         public TableLayoutPanel recordPanel;
@@ -138,7 +138,7 @@ internal sealed partial class TalvirenOffice : Form {
             await query();
         }
 
-        internal sealed partial class RecordScope {
+        internal sealed class RecordScope {
             public RecordSearch search;
             public Dictionary<string, object> record;
             public RecordList docs;
